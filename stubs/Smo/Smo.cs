@@ -22,7 +22,7 @@ namespace Microsoft.SqlServer.Management.Common
 
         // A PostgreSQL connection holds one base: another base reconnects, and an open transaction
         // goes on there. Null keeps the current base, or takes "postgres".
-        internal NpgsqlCommand GetCommand(string aBase, string aSql)
+        private void Connect(string aBase)
         {
             if (connection == null || (aBase != null && aBase != connection.Database))
             {
@@ -33,12 +33,17 @@ namespace Microsoft.SqlServer.Management.Common
                 if (inTransaction)
                     transaction = connection.BeginTransaction();
             }
+        }
+
+        internal NpgsqlCommand GetCommand(string aBase, string aSql)
+        {
+            Connect(aBase);
             return new NpgsqlCommand(aSql, connection, transaction);
         }
 
         public void BeginTransaction()
         {
-            GetCommand(null, "").Dispose();
+            Connect(null);
             transaction = connection.BeginTransaction();
         }
 
