@@ -3,7 +3,7 @@
 # two bases that 001_SMOtest/ConnectionStrings.txt names. Runs again without error.
 set -e
 command -v pg_ctlcluster >/dev/null || { apt-get update && apt-get install -y postgresql; }
-pg_ctlcluster 15 main status >/dev/null || pg_ctlcluster 15 main start
+pg_isready -q || pg_ctlcluster 15 main start
 cd /tmp
 runuser -u postgres -- psql -q -v ON_ERROR_STOP=1 -v login=smotest -v password=smotest -v base1=smotest1 -v base2=smotest2 <<'SQL'
 SELECT format('CREATE ROLE %I LOGIN PASSWORD %L', :'login', :'password')
