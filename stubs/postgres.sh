@@ -1,6 +1,6 @@
 #!/usr/bin/env bash
 # Stand-in for SQL Server: installs and starts the local PostgreSQL server, with the login and the
-# two bases that 001_SMOtest/ConnectionStrings.txt names. Runs again without error.
+# two bases that SMOtest/ConnectionStrings.txt names. Runs again without error.
 set -e
 command -v pg_ctlcluster >/dev/null || { apt-get update && apt-get install -y postgresql; }
 pg_isready -q || pg_ctlcluster 15 main start
