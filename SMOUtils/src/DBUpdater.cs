@@ -24,8 +24,7 @@ namespace SMOUtils
         public static string GetScriptFileContent(string aScriptFile)
         {
             string result = "";
-            // Reads with the system's default ANSI code page, so the script file must be saved in
-            // that encoding.
+            // Encoding.Default is UTF-8 on .NET, so the script file must be saved in UTF-8.
             using (System.IO.StreamReader file = new System.IO.StreamReader(aScriptFile, System.Text.Encoding.Default))
             {
                 try
